@@ -47,4 +47,28 @@ namespace EmberSetup
 
 		public const string Exe = "Fireleaf.exe";
 	}
+
+	internal static class Program
+	{
+		[STAThread]
+		private static void Main(string[] args)
+		{
+			// The application comes first, so the window is its own and closing it ends the run.
+			var app = new Application();
+			// The sparks and buttons read Still while the window is built.
+			Effects2.Still = args.Contains("--still");
+			var window = new InstallerWindow(Meta.Load(), args.Contains("--demo"));
+			// Stage replaces the main button, so the state is previewed after it.
+			window.Stage(After(args, "--stage"));
+			window.PreviewState(After(args, "--state"));
+			app.Run(window);
+		}
+
+		// The word after an option, or null, which Stage and PreviewState ignore.
+		private static string After(string[] args, string option)
+		{
+			var i = Array.IndexOf(args, option);
+			return i >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+		}
+	}
 }
