@@ -499,8 +499,9 @@ namespace EmberSetup
                 return;
             }
             // The checked path is normalised once here, so the engine, the done screen and the
-            // launch button all get the same absolute folder.
-            folder = Path.GetFullPath(folder);
+            // launch button all get the same absolute folder. Demo mode checked nothing, so its
+            // text, which may be empty or not a path, is shown as it stands.
+            if (!demo) folder = Path.GetFullPath(folder);
 
             // The toggle values are read before the screen changes, because ShowInstalling
             // replaces the controls that hold them.
@@ -557,6 +558,9 @@ namespace EmberSetup
             // The folder goes last and unquoted after /D=, so the engine reads the whole rest of
             // the line as the path, spaces included.
             string args = "/S /currentuser" + (wantDesktop ? "" : " --no-desktop-shortcut") + (wantStartup ? " --ember-startup" : "") + " /D=" + folder;
+            // An update or reinstall finds the old files in the folder; they are not counted as
+            // copied.
+            long present = await Task.Run(() => FolderBytes(folder));
             Process process = Process.Start(new ProcessStartInfo(engine, args) { UseShellExecute = false, CreateNoWindow = true });
 
             double shown = .02;
@@ -565,8 +569,8 @@ namespace EmberSetup
                 await Task.Delay(250);
                 // The folder walk runs off the UI thread so a large tree does not stall the window
                 // while the engine runs.
-                long copied = await Task.Run(() => FolderBytes(folder));
-                // Progress is estimated from bytes already in the target folder against meta.Bytes
+                long copied = await Task.Run(() => FolderBytes(folder)) - present;
+                // Progress is estimated from bytes added to the target folder against meta.Bytes
                 // and mapped into 0.02 to 0.97. For example, 300 MB copied of 600 MB gives 0.02 +
                 // 0.95 * 0.5 = 0.495. Max(1.0, ...) keeps a zero byte count from dividing by zero.
                 double v = Math.Min(.97, .02 + .95 * copied / Math.Max(1.0, (double)meta.Bytes));

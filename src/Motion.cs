@@ -193,7 +193,9 @@ namespace EmberSetup
 			// Fading in takes 150 ms and fading out 220 ms, so leaving eases out more slowly than
 			// entering.
 			Effects2.FadeTo(hoverFace, on ? 1 : 0, on ? 150 : 220);
-			if (kind == Kind.Ghost) { Effects2.FadeTo(gloss, on ? 1 : 0, on ? 150 : 220); Effects2.FadeTo(rim, on ? 1 : 0, on ? 150 : 220); }
+			// A Ghost rim that shows the focus ring (any brush but rimRest) stays when the pointer
+			// leaves.
+			if (kind == Kind.Ghost) { Effects2.FadeTo(gloss, on ? 1 : 0, on ? 150 : 220); Effects2.FadeTo(rim, on || rim.BorderBrush != rimRest ? 1 : 0, on ? 150 : 220); }
 			if (kind == Kind.Primary)
 			{
 				Effects2.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.62 : 0.32, 200);
