@@ -73,7 +73,7 @@ namespace EmberSetup
             hero.Children.Add(new Sparks());
 
             Rectangle fade = new Rectangle { Width = 130, HorizontalAlignment = HorizontalAlignment.Right, IsHitTestVisible = false };
-            fade.Fill = Effects2.MakeGradient(true, "0:#00171513", "0.3:#3D171513", "0.65:#B3171513", "0.88:#F0171513", "1:#FF171513");
+            fade.Fill = Motion.MakeGradient(true, "0:#00171513", "0.3:#3D171513", "0.65:#B3171513", "0.88:#F0171513", "1:#FF171513");
             hero.Children.Add(fade);
             shell.Children.Add(hero);
 
@@ -191,7 +191,7 @@ namespace EmberSetup
                 // Completed never swaps an old screen back in.
                 if (token != presentToken) return;
                 stage.Content = screen;
-                if (!Effects2.On) return;
+                if (!Motion.On) return;
 
                 TranslateTransform lift = new TranslateTransform(0, 6);
                 screen.RenderTransform = lift;
@@ -206,7 +206,7 @@ namespace EmberSetup
             // The old screen is faded out only when there is one, effects are on and the window is
             // showing; otherwise the swap is immediate, which covers the first screen built from
             // the constructor.
-            if (previous != null && Effects2.On && IsVisible)
+            if (previous != null && Motion.On && IsVisible)
             {
                 DoubleAnimation fadeOut = new DoubleAnimation(0, TimeSpan.FromMilliseconds(120))
                 {
@@ -246,7 +246,7 @@ namespace EmberSetup
             Grid g = new Grid();
             Rectangle hairline = new Rectangle
             {
-                Height = 1, Fill = Effects2.MakeGradient(true, "0:#002A2622", "0.18:#FF2A2622", "1:#FF2A2622"),
+                Height = 1, Fill = Motion.MakeGradient(true, "0:#002A2622", "0.18:#FF2A2622", "1:#FF2A2622"),
                 VerticalAlignment = VerticalAlignment.Top
             };
             g.Children.Add(hairline);
@@ -311,32 +311,32 @@ namespace EmberSetup
                 VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0)
             };
 
-            LinearGradientBrush wellRest = Effects2.MakeGradient(false, "0:#FF0E0C0B", "1:#FF48413A");
-            DropShadowEffect wellGlow = new DropShadowEffect { Color = Effects2.ColorFromHex("#FF6A1A"), BlurRadius = 10, ShadowDepth = 0, Opacity = 0 };
+            LinearGradientBrush wellRest = Motion.MakeGradient(false, "0:#FF0E0C0B", "1:#FF48413A");
+            DropShadowEffect wellGlow = new DropShadowEffect { Color = Motion.ColorFromHex("#FF6A1A"), BlurRadius = 10, ShadowDepth = 0, Opacity = 0 };
             Grid well = new Grid();
             Border innerShade = new Border
             {
                 Height = 9, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false,
-                Background = Effects2.MakeGradient(false, "0:#5C000000", "1:#00000000")
+                Background = Motion.MakeGradient(false, "0:#5C000000", "1:#00000000")
             };
             well.Children.Add(innerShade);
             well.Children.Add(location);
             locationWell = new Border
             {
                 Height = 40, CornerRadius = new CornerRadius(10),
-                Background = Effects2.MakeGradient(false, "0:#FF191614", "1:#FF221F1B"),
+                Background = Motion.MakeGradient(false, "0:#FF191614", "1:#FF221F1B"),
                 BorderBrush = wellRest, BorderThickness = new Thickness(1),
                 Child = well, Effect = wellGlow
             };
             location.GotKeyboardFocus += delegate
             {
                 locationWell.BorderBrush = Theme.Ember;
-                Effects2.Prop(wellGlow, DropShadowEffect.OpacityProperty, 0.4, 160);
+                Motion.Prop(wellGlow, DropShadowEffect.OpacityProperty, 0.4, 160);
             };
             location.LostKeyboardFocus += delegate
             {
                 locationWell.BorderBrush = wellRest;
-                Effects2.Prop(wellGlow, DropShadowEffect.OpacityProperty, 0, 200);
+                Motion.Prop(wellGlow, DropShadowEffect.OpacityProperty, 0, 200);
             };
             location.TextChanged += delegate
             {

@@ -6,7 +6,7 @@ using System.Windows.Shapes;
 
 namespace EmberSetup
 {
-	internal static class Effects2
+	internal static class Motion
 	{
 		/// <summary>
 		/// Still forces motion off no matter what the system setting says.
@@ -105,17 +105,17 @@ namespace EmberSetup
 			string glossTop;
 			if (kind == Kind.Primary)
 			{
-				Background = Effects2.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E");
-				face = Effects2.MakeGradient(false, "0:#FFFFA762", "1:#FFFF6C1A");
-				rimRest = Effects2.MakeGradient(false, "0:#B8FFE4CC", "0.5:#38FF9B5C", "1:#FFB23B06");
+				Background = Motion.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E");
+				face = Motion.MakeGradient(false, "0:#FFFFA762", "1:#FFFF6C1A");
+				rimRest = Motion.MakeGradient(false, "0:#B8FFE4CC", "0.5:#38FF9B5C", "1:#FFB23B06");
 				glossTop = "#38FFFFFF";
-				fx = new System.Windows.Media.Effects.DropShadowEffect { Color = Effects2.ColorFromHex("#FF5A0E"), BlurRadius = 14, ShadowDepth = 3, Direction = 270, Opacity = 0.32 };
+				fx = new System.Windows.Media.Effects.DropShadowEffect { Color = Motion.ColorFromHex("#FF5A0E"), BlurRadius = 14, ShadowDepth = 3, Direction = 270, Opacity = 0.32 };
 			}
 			else
 			{
 				Background = kind == Kind.Ghost ? Brushes.Transparent : bg;
 				face = hover;
-				rimRest = Effects2.MakeGradient(false, "0:#3CFFFFFF", "0.5:#14FFFFFF", "1:#D00F0D0B");
+				rimRest = Motion.MakeGradient(false, "0:#3CFFFFFF", "0.5:#14FFFFFF", "1:#D00F0D0B");
 				glossTop = "#17FFFFFF";
 				fx = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, BlurRadius = 6, ShadowDepth = 1.5, Direction = 270, Opacity = kind == Kind.Ghost ? 0 : 0.4 };
 			}
@@ -128,13 +128,13 @@ namespace EmberSetup
 			inner.Children.Add(hoverFace);
 
 			gloss = new System.Windows.Controls.Border {
-				Background = Effects2.MakeGradient(false, "0:" + glossTop, "1:#00FFFFFF"),
+				Background = Motion.MakeGradient(false, "0:" + glossTop, "1:#00FFFFFF"),
 				Height = Math.Round(height * 0.55), VerticalAlignment = VerticalAlignment.Top,
 				IsHitTestVisible = false, Opacity = kind == Kind.Ghost ? 0 : 1
 			};
 			inner.Children.Add(gloss);
 
-			sheen = new Rectangle { Width = 44, Height = height + 12, IsHitTestVisible = false, RenderTransform = new SkewTransform(-22, 0), Fill = Effects2.MakeGradient(true, "0:#00FFFFFF", "0.5:#5CFFF1E0", "1:#00FFFFFF") };
+			sheen = new Rectangle { Width = 44, Height = height + 12, IsHitTestVisible = false, RenderTransform = new SkewTransform(-22, 0), Fill = Motion.MakeGradient(true, "0:#00FFFFFF", "0.5:#5CFFF1E0", "1:#00FFFFFF") };
 			sheenHost = new System.Windows.Controls.Canvas { IsHitTestVisible = false, Children = { sheen } };
 			System.Windows.Controls.Canvas.SetLeft(sheen, -70);
 			System.Windows.Controls.Canvas.SetTop(sheen, -6);
@@ -142,7 +142,7 @@ namespace EmberSetup
 			// is not in the tree and shows nothing.
 			if (kind == Kind.Primary) inner.Children.Add(sheenHost);
 
-			shade = new System.Windows.Controls.Border { Background = Effects2.MakeGradient(false, "0:#26000000", "1:#14000000"), Opacity = 0, IsHitTestVisible = false };
+			shade = new System.Windows.Controls.Border { Background = Motion.MakeGradient(false, "0:#26000000", "1:#14000000"), Opacity = 0, IsHitTestVisible = false };
 			inner.Children.Add(shade);
 
 			label = Theme.MakeText(text, 14, fg, FontWeights.SemiBold, null);
@@ -192,24 +192,24 @@ namespace EmberSetup
 		{
 			// Fading in takes 150 ms and fading out 220 ms, so leaving eases out more slowly than
 			// entering.
-			Effects2.FadeTo(hoverFace, on ? 1 : 0, on ? 150 : 220);
+			Motion.FadeTo(hoverFace, on ? 1 : 0, on ? 150 : 220);
 			// A Ghost rim that shows the focus ring (any brush but rimRest) stays when the pointer
 			// leaves.
-			if (kind == Kind.Ghost) { Effects2.FadeTo(gloss, on ? 1 : 0, on ? 150 : 220); Effects2.FadeTo(rim, on || rim.BorderBrush != rimRest ? 1 : 0, on ? 150 : 220); }
+			if (kind == Kind.Ghost) { Motion.FadeTo(gloss, on ? 1 : 0, on ? 150 : 220); Motion.FadeTo(rim, on || rim.BorderBrush != rimRest ? 1 : 0, on ? 150 : 220); }
 			if (kind == Kind.Primary)
 			{
-				Effects2.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.62 : 0.32, 200);
-				Effects2.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, on ? 22 : 14, 200);
+				Motion.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.62 : 0.32, 200);
+				Motion.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.BlurRadiusProperty, on ? 22 : 14, 200);
 				if (on) Sweep();
 			}
-			else Effects2.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.5 : (kind == Kind.Ghost ? 0 : 0.4), 200);
+			else Motion.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.5 : (kind == Kind.Ghost ? 0 : 0.4), 200);
 		}
 
 		void Sweep()
 		{
 			// A sweep already running is not restarted, so repeated hovers don't make the sheen
 			// jump.
-			if (!Effects2.On || sheenBusy) return;
+			if (!Motion.On || sheenBusy) return;
 			sheenBusy = true;
 			// The sheen runs from its resting place at -70 to 30 past the right edge, for example
 			// to 150 on a 120-wide button.
@@ -220,10 +220,10 @@ namespace EmberSetup
 
 		void Press(bool down)
 		{
-			Effects2.FadeTo(shade, down ? 1 : 0, down ? 50 : 140);
-			Effects2.Prop(nudge, TranslateTransform.YProperty, down ? 1 : 0, down ? 50 : 140);
+			Motion.FadeTo(shade, down ? 1 : 0, down ? 50 : 140);
+			Motion.Prop(nudge, TranslateTransform.YProperty, down ? 1 : 0, down ? 50 : 140);
 			// Releasing restores each kind's own resting depth: 3 for Primary, 1.5 for others.
-			Effects2.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.ShadowDepthProperty, down ? 1 : (kind == Kind.Primary ? 3 : 1.5), down ? 50 : 140);
+			Motion.Prop(fx, System.Windows.Media.Effects.DropShadowEffect.ShadowDepthProperty, down ? 1 : (kind == Kind.Primary ? 3 : 1.5), down ? 50 : 140);
 		}
 
 		void Ring(bool on)
@@ -233,7 +233,7 @@ namespace EmberSetup
 			// out against the orange face.
 			rim.BorderBrush = on ? (kind == Kind.Primary ? Theme.FromHex("#FFFFD9B8") : Theme.Ember) : rimRest;
 			// Ghost buttons have no visible rim at rest, so the rim is faded in to show the ring.
-			if (kind == Kind.Ghost) Effects2.FadeTo(rim, on ? 1 : 0, 120);
+			if (kind == Kind.Ghost) Motion.FadeTo(rim, on ? 1 : 0, 120);
 		}
 	}
 
@@ -249,22 +249,22 @@ namespace EmberSetup
 			Cursor = System.Windows.Input.Cursors.Hand;
 			Focusable = true; FocusVisualStyle = null;
 			Background = System.Windows.Media.Brushes.Transparent;
-			glow = new System.Windows.Media.Effects.DropShadowEffect { Color = Effects2.ColorFromHex("#FF6A1A"), BlurRadius = 10, ShadowDepth = 0, Opacity = 0 };
+			glow = new System.Windows.Media.Effects.DropShadowEffect { Color = Motion.ColorFromHex("#FF6A1A"), BlurRadius = 10, ShadowDepth = 0, Opacity = 0 };
 
 			var sw = new System.Windows.Controls.Grid { Width = 36, Height = 20, VerticalAlignment = VerticalAlignment.Center };
-			track = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Background = Effects2.MakeGradient(false, "0:#FF100E0C", "1:#FF1D1A17"), Effect = glow };
+			track = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Background = Motion.MakeGradient(false, "0:#FF100E0C", "1:#FF1D1A17"), Effect = glow };
 			sw.Children.Add(track);
-			sw.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Margin = new Thickness(1), Height = 8, VerticalAlignment = VerticalAlignment.Top, Background = Effects2.MakeGradient(false, "0:#66000000", "1:#00000000"), IsHitTestVisible = false });
-			sw.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Effects2.MakeGradient(false, "0:#FF080706", "1:#FF4A433B"), IsHitTestVisible = false });
-			onFill = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Background = Effects2.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E"), Opacity = 0, IsHitTestVisible = false,
-				Child = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(9, 9, 0, 0), Margin = new Thickness(1, 1, 1, 0), Height = 9, VerticalAlignment = VerticalAlignment.Top, Background = Effects2.MakeGradient(false, "0:#40FFFFFF", "1:#00FFFFFF") } };
+			sw.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Margin = new Thickness(1), Height = 8, VerticalAlignment = VerticalAlignment.Top, Background = Motion.MakeGradient(false, "0:#66000000", "1:#00000000"), IsHitTestVisible = false });
+			sw.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Motion.MakeGradient(false, "0:#FF080706", "1:#FF4A433B"), IsHitTestVisible = false });
+			onFill = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), Background = Motion.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E"), Opacity = 0, IsHitTestVisible = false,
+				Child = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(9, 9, 0, 0), Margin = new Thickness(1, 1, 1, 0), Height = 9, VerticalAlignment = VerticalAlignment.Top, Background = Motion.MakeGradient(false, "0:#40FFFFFF", "1:#00FFFFFF") } };
 			sw.Children.Add(onFill);
-			onRim = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Effects2.MakeGradient(false, "0:#B8FFE4CC", "0.5:#40FF9B5C", "1:#FFB23B06"), Opacity = 0, IsHitTestVisible = false };
+			onRim = new System.Windows.Controls.Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1), BorderBrush = Motion.MakeGradient(false, "0:#B8FFE4CC", "0.5:#40FF9B5C", "1:#FFB23B06"), Opacity = 0, IsHitTestVisible = false };
 			sw.Children.Add(onRim);
 			// The bead keeps a shadow of its own.
 			bead = new System.Windows.Controls.Border {
 				Width = 14, Height = 14, CornerRadius = new CornerRadius(7), BorderThickness = new Thickness(1),
-				Background = Effects2.MakeGradient(false, "0:#FFFFFBF6", "1:#FFD2C8BD"), BorderBrush = Effects2.MakeGradient(false, "0:#80FFFFFF", "1:#40000000"),
+				Background = Motion.MakeGradient(false, "0:#FFFFFBF6", "1:#FFD2C8BD"), BorderBrush = Motion.MakeGradient(false, "0:#80FFFFFF", "1:#40000000"),
 				Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Colors.Black, BlurRadius = 3, ShadowDepth = 1, Direction = 270, Opacity = 0.5 },
 				IsHitTestVisible = false
 			};
@@ -289,8 +289,8 @@ namespace EmberSetup
 			MouseLeftButtonDown += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; };
 			MouseLeftButtonUp += delegate(object s, System.Windows.Input.MouseButtonEventArgs e) { e.Handled = true; Set(!On, true); };
 			KeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) { if (e.Key == System.Windows.Input.Key.Space) { e.Handled = true; Set(!On, true); } };
-			GotKeyboardFocus += delegate { if (Theme.KeyNav) Effects2.FadeTo(ring, 1, 120); };
-			LostKeyboardFocus += delegate { Effects2.FadeTo(ring, 0, 160); };
+			GotKeyboardFocus += delegate { if (Theme.KeyNav) Motion.FadeTo(ring, 1, 120); };
+			LostKeyboardFocus += delegate { Motion.FadeTo(ring, 0, 160); };
 		}
 
 		void Set(bool on, bool animate)
@@ -299,10 +299,10 @@ namespace EmberSetup
 			var ms = animate ? 200 : 0;
 			// The bead moves from left 3 to 19: 36 wide, less 14 for the bead, less 3 for the
 			// margin.
-			Effects2.Prop(bead, System.Windows.Controls.Canvas.LeftProperty, on ? 19 : 3, ms);
-			Effects2.FadeTo(onFill, on ? 1 : 0, ms); Effects2.FadeTo(onRim, on ? 1 : 0, ms);
-			Effects2.FadeTo(bead, on ? 1 : 0.8, ms);
-			Effects2.Prop(glow, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.38 : 0, ms);
+			Motion.Prop(bead, System.Windows.Controls.Canvas.LeftProperty, on ? 19 : 3, ms);
+			Motion.FadeTo(onFill, on ? 1 : 0, ms); Motion.FadeTo(onRim, on ? 1 : 0, ms);
+			Motion.FadeTo(bead, on ? 1 : 0.8, ms);
+			Motion.Prop(glow, System.Windows.Media.Effects.DropShadowEffect.OpacityProperty, on ? 0.38 : 0, ms);
 		}
 	}
 
@@ -318,27 +318,27 @@ namespace EmberSetup
 		{
 			Height = 10;
 			Children.Add(new System.Windows.Controls.Border {
-				Background = Effects2.MakeGradient(false, "0:#FF0F0D0B", "1:#FF1C1916"), CornerRadius = new CornerRadius(5)
+				Background = Motion.MakeGradient(false, "0:#FF0F0D0B", "1:#FF1C1916"), CornerRadius = new CornerRadius(5)
 			});
 			Children.Add(new System.Windows.Controls.Border {
 				CornerRadius = new CornerRadius(5), Margin = new Thickness(1), Height = 5,
 				VerticalAlignment = VerticalAlignment.Top,
-				Background = Effects2.MakeGradient(false, "0:#70000000", "1:#00000000"), IsHitTestVisible = false
+				Background = Motion.MakeGradient(false, "0:#70000000", "1:#00000000"), IsHitTestVisible = false
 			});
 			Children.Add(new System.Windows.Controls.Border {
 				CornerRadius = new CornerRadius(5), BorderThickness = new Thickness(1),
-				BorderBrush = Effects2.MakeGradient(false, "0:#FF070605", "1:#FF433C35"), IsHitTestVisible = false
+				BorderBrush = Motion.MakeGradient(false, "0:#FF070605", "1:#FF433C35"), IsHitTestVisible = false
 			});
 
-			sheen = new Rectangle { Width = 90, Height = 8, Fill = Effects2.MakeGradient(true, "0:#00FFFFFF", "0.5:#6EFFECC8", "1:#00FFFFFF") };
+			sheen = new Rectangle { Width = 90, Height = 8, Fill = Motion.MakeGradient(true, "0:#00FFFFFF", "0.5:#6EFFECC8", "1:#00FFFFFF") };
 			sheenHost = new System.Windows.Controls.Canvas { Children = { sheen } };
 
 			// Everything that moves lives on the face; the face is clipped to the fill.
 			var face = new System.Windows.Controls.Grid { Margin = new Thickness(0) };
-			face.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(4), Background = Effects2.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E") });
+			face.Children.Add(new System.Windows.Controls.Border { CornerRadius = new CornerRadius(4), Background = Motion.MakeGradient(false, "0:#FFFF9348", "1:#FFF05A0E") });
 			face.Children.Add(new System.Windows.Controls.Border {
 				CornerRadius = new CornerRadius(4, 4, 0, 0), Height = 4, VerticalAlignment = VerticalAlignment.Top,
-				Background = Effects2.MakeGradient(false, "0:#52FFFFFF", "1:#00FFFFFF"), IsHitTestVisible = false
+				Background = Motion.MakeGradient(false, "0:#52FFFFFF", "1:#00FFFFFF"), IsHitTestVisible = false
 			});
 			face.Children.Add(sheenHost);
 			face.SizeChanged += delegate { face.Clip = new RectangleGeometry(new Rect(0, 0, face.ActualWidth, face.ActualHeight), 4, 4); };
@@ -346,13 +346,13 @@ namespace EmberSetup
 			fill = new System.Windows.Controls.Border {
 				Margin = new Thickness(1), HorizontalAlignment = HorizontalAlignment.Left, Width = 0,
 				Child = face,
-				Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Effects2.ColorFromHex("#FF6A1A"), BlurRadius = 8, ShadowDepth = 0, Opacity = 0.45 }
+				Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = Motion.ColorFromHex("#FF6A1A"), BlurRadius = 8, ShadowDepth = 0, Opacity = 0.45 }
 			};
 			Children.Add(fill);
 
 			SizeChanged += delegate { Apply(false); };
 			Loaded += delegate {
-				if (!Effects2.On)
+				if (!Motion.On)
 				{
 					// With motion off the sheen is parked and hidden rather than animated.
 					System.Windows.Controls.Canvas.SetLeft(sheen, 0);
@@ -389,7 +389,7 @@ namespace EmberSetup
 			// The 2 removed are the fill's 1 margin on each side. For example 0.5 on a 202-wide
 			// bar gives 100.
 			var w = Math.Max(0, (ActualWidth - 2) * current);
-			if (animate && Effects2.On)
+			if (animate && Motion.On)
 				fill.BeginAnimation(System.Windows.FrameworkElement.WidthProperty, new DoubleAnimation(w, TimeSpan.FromMilliseconds(300)) { EasingFunction = new QuadraticEase() });
 			else
 			{

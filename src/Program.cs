@@ -56,7 +56,7 @@ namespace EmberSetup
 			// The application comes first, so the window is its own and closing it ends the run.
 			var app = new Application();
 			// The sparks and buttons read Still while the window is built.
-			Effects2.Still = args.Contains("--still");
+			Motion.Still = args.Contains("--still");
 			var window = new InstallerWindow(Meta.Load(), args.Contains("--demo"));
 			// Stage replaces the main button, so the state is previewed after it.
 			window.Stage(After(args, "--stage"));

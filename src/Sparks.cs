@@ -94,7 +94,7 @@ namespace EmberSetup
 
             // When effects are off, the sparks stay at their fixed table positions and opacities
             // and no frame handler is hooked.
-            if (!Effects2.On) return;
+            if (!Motion.On) return;
             // A random phase in [0,1) sets each birth partway into its life. With phase 0.5 and
             // Life 8, Born is -4.
             for (int i = 0; i < sparks.Count; i++) Respawn(sparks[i], 0, rnd.NextDouble());
