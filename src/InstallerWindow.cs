@@ -197,10 +197,8 @@ namespace EmberSetup
                 screen.RenderTransform = lift;
                 screen.Opacity = 0;
                 QuadraticEase ease = new QuadraticEase { EasingMode = EasingMode.EaseOut };
-                // HERO (280) is reused here as the fade-in length in milliseconds, so changing the
-                // hero column width also changes this timing.
-                screen.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(HERO)) { EasingFunction = ease });
-                lift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(6, 0, TimeSpan.FromMilliseconds(HERO)) { EasingFunction = ease });
+                screen.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(280)) { EasingFunction = ease });
+                lift.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(6, 0, TimeSpan.FromMilliseconds(280)) { EasingFunction = ease });
             };
 
             // The old screen is faded out only when there is one, effects are on and the window is
