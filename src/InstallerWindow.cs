@@ -571,7 +571,7 @@ namespace EmberSetup
                 // Progress is estimated from bytes added to the target folder against meta.Bytes
                 // and mapped into 0.02 to 0.97. For example, 300 MB copied of 600 MB gives 0.02 +
                 // 0.95 * 0.5 = 0.495. Max(1.0, ...) keeps a zero byte count from dividing by zero.
-                double v = Math.Min(.97, .02 + .95 * copied / Math.Max(1.0, (double)meta.Bytes));
+                double v = Math.Min(.97, .02 + .95 * copied / Math.Max(1.0, meta.Bytes));
                 // The shown value never moves backwards, even if a folder scan returns less than
                 // the last one did.
                 shown = Math.Max(shown, v);
