@@ -586,7 +586,7 @@ namespace EmberSetup
             if (code != 0) throw new Exception("The installer engine stopped (code " + code + "). Nothing was left half-installed; try again, or pick another folder.");
             // A zero exit code alone is not trusted; the main executable must also exist in the
             // target folder.
-            if (!File.Exists(Path.Combine(folder, "Fireleaf.exe")))
+            if (!File.Exists(Path.Combine(folder, Meta.Exe)))
                 throw new Exception("The install finished but Fireleaf.exe is not in " + folder + ".");
         }
 
@@ -614,7 +614,7 @@ namespace EmberSetup
                 {
                     try
                     {
-                        Process.Start(new ProcessStartInfo(Path.Combine(folder, "Fireleaf.exe")) { UseShellExecute = true, WorkingDirectory = folder });
+                        Process.Start(new ProcessStartInfo(Path.Combine(folder, Meta.Exe)) { UseShellExecute = true, WorkingDirectory = folder });
                     }
                     catch (Exception e) { ShowError(meta.Product + " is installed but did not start: " + e.Message); return; }
                 }
